@@ -43,7 +43,7 @@ namespace Obrabex.Sdx.Project
                     path = path.Substring(trim, path.Length - trim);
                 }
 
-                foreach (string item in path.Split(new char[] { '\\' }, StringSplitOptions.RemoveEmptyEntries))
+                foreach (string item in path.Split(new char[] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries))
                 {
                     pathAccumulator = System.IO.Path.Combine(pathAccumulator, item);
 

@@ -53,8 +53,8 @@ namespace Obrabex.Sdx.Project.Container
         }
 
         /// <summary>
-        /// Builds the temp folder plus the names of the node's ancestors, skipping ancestors with
-        /// an empty name. The result always ends with a separator.
+        /// Builds the temp folder plus the names of the node's ancestors, root first, skipping
+        /// ancestors with an empty name. The result always ends with a separator.
         /// </summary>
         string GetNodeDestination(INode node)
         {
@@ -66,8 +66,7 @@ namespace Obrabex.Sdx.Project.Container
             {
                 if (!string.IsNullOrEmpty(parent.Name))
                 {
-                    builder.Append(parent.Name);
-                    builder.Append(@"\");
+                    builder.Insert(ContainerTempPath.Length + 1, parent.Name + @"\");
                 }
                 parent = parent.Parent;
             }
@@ -384,9 +383,9 @@ namespace Obrabex.Sdx.Project.Container
             // folder "C:\a" by plain prefix. Both paths are made full first so that ".." segments
             // are resolved before the comparison.
             string fullFolder = Path.GetFullPath(folder);
-            if (!fullFolder.EndsWith(@"\"))
+            if (!fullFolder.EndsWith(Path.DirectorySeparatorChar.ToString()))
             {
-                fullFolder += @"\";
+                fullFolder += Path.DirectorySeparatorChar;
             }
             return Path.GetFullPath(path).StartsWith(fullFolder, StringComparison.OrdinalIgnoreCase);
         }
@@ -442,8 +441,8 @@ namespace Obrabex.Sdx.Project.Container
     }
 
     /// <summary>
-    /// Gives the extractor a progress API that also works when no handler was supplied. Bytes and
-    /// files of finished files accumulate here, together with the cancel state.
+    /// Gives the extractor a progress API that also works when no handler was supplied. Bytes of
+    /// finished files accumulate here, together with the cancel state.
     /// </summary>
     class ExtractProgressWrapper
     {
@@ -494,9 +493,6 @@ namespace Obrabex.Sdx.Project.Container
         internal void FileEnd(IFileNode n, long size)
         {
             _totalBytesDone += size;
-            // The same counter was filled with the full file count by GetTotals. From this point
-            // on it grows by one per finished file.
-            _fileCount++;
         }
 
         internal bool ShouldCancel(IFileNode n, long bytesDone)

@@ -1,0 +1,23 @@
+#region Using directives
+
+using System;
+
+#endregion
+
+namespace Obrabex.Sdx.Project
+{
+    /// <summary>
+    /// The project properties that have changed
+    /// </summary>
+    [Flags]
+    public enum PropertiesChanged
+    {
+        None = 0,
+        Recipients = 1,
+        NotBefore = 2,
+        NotAfter = 4,
+        Other = 8,
+        Tags = 16,
+        Status = 32
+    }
+}

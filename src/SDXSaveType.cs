@@ -1,0 +1,11 @@
+namespace Obrabex.Sdx.Project
+{
+    /// <summary>
+    /// How a project is serialized to a stream
+    /// </summary>
+    public enum SDXSaveType
+    {
+        Binary,
+        BinaryCompressed
+    }
+}
