@@ -4,10 +4,9 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Text;
+using Example;
 using Obrabex.Sdx.ClientServer.CommonData;
 using Obrabex.Sdx.Container;
-using Obrabex.Sdx.Project.Container;
 using Xunit;
 
 #endregion
@@ -53,7 +52,7 @@ namespace Obrabex.Sdx.Project.Tests
                 media.Write("big.txt", text);
                 SDXProject project = new SDXProject();
                 project.Load(new MediaInfo { Properties = new MediaProperties(), Contents = new MediaContents(), DEMType = "CD", DEMId = Guid.NewGuid() });
-                Media.AddFolder(project.Container.Root, new DirectoryInfo(media.In));
+                Program.AddFolder(project.Container.Root, new DirectoryInfo(media.In));
 
                 SDXProject medium = media.Burn(project, false, null);
 

@@ -2,9 +2,8 @@
 
 using System;
 using System.IO;
-using Obrabex.Sdx.ClientServer.CommonData;
+using Example;
 using Obrabex.Sdx.Container;
-using Obrabex.Sdx.Project;
 
 #endregion
 
@@ -49,7 +48,7 @@ namespace Obrabex.Sdx.Project.Tests
         public SDXProject NewProject()
         {
             SDXProject project = new SDXProject();
-            AddFolder(project.Container.Root, new DirectoryInfo(In));
+            Program.AddFolder(project.Container.Root, new DirectoryInfo(In));
 
             return project;
         }
@@ -84,23 +83,6 @@ namespace Obrabex.Sdx.Project.Tests
             }
 
             return null;
-        }
-
-        public static void AddFolder(IDirectoryNode node, DirectoryInfo folder)
-        {
-            foreach (DirectoryInfo subfolder in folder.GetDirectories())
-            {
-                AddFolder(node.CreateSubdirectory(subfolder.Name, subfolder.FullName), subfolder);
-            }
-
-            foreach (FileInfo file in folder.GetFiles())
-            {
-                IFileNode fileNode = node.CreateFile(file.Name);
-                fileNode.LengthUncompressed = file.Length;
-                fileNode.ModificationTimeUtc = file.LastWriteTimeUtc;
-                fileNode.Attributes = file.Attributes;
-                fileNode.Extra = new SourceFileInfo { FileType = "FILE", SourceLocation = file.FullName }.ToArray();
-            }
         }
 
         public void Dispose()

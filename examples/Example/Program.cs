@@ -61,7 +61,8 @@ namespace Example
             return 0;
         }
 
-        private static void AddFolder(IDirectoryNode node, DirectoryInfo folder)
+        /// <summary>Puts the folder's files and subfolders into the directory node</summary>
+        public static void AddFolder(IDirectoryNode node, DirectoryInfo folder)
         {
             foreach (DirectoryInfo subfolder in folder.GetDirectories())
             {
