@@ -141,10 +141,7 @@ namespace Obrabex.Sdx.ClientServer.CommonData.Search
     {
         public ObrabexSearchFieldAttribute(string fieldName)
         {
-            FieldName = fieldName;
         }
-
-        public string FieldName { get; private set; }
     }
 }
 
@@ -170,7 +167,7 @@ namespace Obrabex.Sdx.ClientServer.CommonData.ClientPolicies
 
         public CompressionAlgorithmId GetCompressionAlgorithm(string sourceLocation, long length)
         {
-            string extension = Path.GetExtension(sourceLocation) ?? string.Empty;
+            string extension = Path.GetExtension(sourceLocation);
 
             if (length == 0 || s_compressedExtensions.Contains(extension.ToLowerInvariant()))
             {
