@@ -27,6 +27,7 @@ namespace Obrabex.Sdx.Project
             }
 
             _copy = ContainerFactory.Create();
+            _nodeMap.Clear();
 
             // Steal the container info
             _copy.DefaultContentsAlgorithm = source.DefaultContentsAlgorithm;
@@ -163,6 +164,7 @@ namespace Obrabex.Sdx.Project
                                 }
                                 catch (ICSharpCode.SharpZipLib.Zip.ZipException)
                                 {
+                                    RemoveNode(item.NodeId);
                                     IFileNode fn = dnDst.CreateFile(item.Name);
                                     Trace.WriteLine("Adding file node to map:" + fn.Name);
                                     _nodeMap.Add(item.NodeId, fn.NodeId);

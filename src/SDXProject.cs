@@ -115,6 +115,7 @@ namespace Obrabex.Sdx.Project
         {
             BinaryFormatter bf = new BinaryFormatter();
             bf.AssemblyFormat = FormatterAssemblyStyle.Simple;
+            bf.Binder = new ProjectBinder();
 
             SDXProject project = null;
 
@@ -547,7 +548,7 @@ namespace Obrabex.Sdx.Project
             }
             set
             {
-                if (!CompareStringArrays(_mediaInfo.Properties.TagList ?? new string[0], value))
+                if (!CompareStringArrays(_mediaInfo.Properties.TagList ?? new string[0], value ?? new string[0]))
                 {
                     _mediaInfo.Properties.TagList = value;
                     UpdateChanges(PropertiesChanged.Tags);

@@ -60,6 +60,8 @@ namespace Obrabex.Sdx.Project
                         _nodeMap.Add(pathAccumulator, node);
                     }
                 }
+
+                return node;
             }
 
             return _nodeMap[path];

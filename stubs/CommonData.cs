@@ -8,6 +8,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 
 #endregion
@@ -127,8 +128,22 @@ namespace Obrabex.Sdx.ClientServer.CommonData
 
             using (MemoryStream ms = new MemoryStream(data))
             {
-                return (SourceFileInfo)new BinaryFormatter().Deserialize(ms);
+                return (SourceFileInfo)new BinaryFormatter { Binder = new SourceFileInfoBinder() }.Deserialize(ms);
             }
+        }
+    }
+
+    /// <summary>Lets a node's Extra, which comes with a project file, hold a SourceFileInfo and nothing else.</summary>
+    sealed class SourceFileInfoBinder : SerializationBinder
+    {
+        public override Type BindToType(string assemblyName, string typeName)
+        {
+            if (typeName != typeof(SourceFileInfo).FullName)
+            {
+                throw new SerializationException("A node's Extra may not hold the type " + typeName);
+            }
+
+            return typeof(SourceFileInfo);
         }
     }
 }

@@ -67,9 +67,14 @@ namespace Obrabex.Sdx.Project.Tests
             using (Media media = new Media())
             {
                 using (ZipArchive zip = new ZipArchive(File.Create(Path.Combine(media.In, "x.zip")), ZipArchiveMode.Create))
-                using (StreamWriter writer = new StreamWriter(zip.CreateEntry("a/b/c.txt").Open()))
                 {
-                    writer.Write("inside");
+                    using (StreamWriter writer = new StreamWriter(zip.CreateEntry("a/b/c.txt").Open()))
+                    {
+                        writer.Write("inside");
+                    }
+
+                    // An entry named from the root lands in the zip's folder too
+                    zip.CreateEntry("/d.txt").Open().Close();
                 }
 
                 media.Write("fake.zip", "no zip at all");
@@ -83,6 +88,7 @@ namespace Obrabex.Sdx.Project.Tests
                 Assert.Equal("inside", ExtractorTests.Read(medium, "c.txt"));
                 Assert.NotNull(Media.Find(medium, "fake.zip").ToFile());
                 Assert.Equal("no zip at all", ExtractorTests.Read(medium, "fake.zip"));
+                Assert.Equal("x.zip", Media.Find(medium, "d.txt").Parent.Name);
             }
         }
     }

@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text;
 using Obrabex.Common.Crypto;
 using Obrabex.Sdx.ClientServer.CommonData;
 using Obrabex.Sdx.Container;
@@ -22,7 +21,7 @@ namespace Obrabex.Sdx.Project.Tests
         {
             SDXExtractor extractor = new SDXExtractor { Files = medium.Files };
 
-            return Encoding.UTF8.GetString(extractor.GetFileBuffer(Media.Find(medium, name).ToFile()).ToArray());
+            return new StreamReader(extractor.GetFileBuffer(Media.Find(medium, name).ToFile())).ReadToEnd();
         }
 
         // a.txt, d1\b.txt and d1\d2\c.txt: 14 bytes in all

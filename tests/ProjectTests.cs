@@ -4,6 +4,8 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Runtime.Serialization;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading;
 using System.Xml.Serialization;
 using Obrabex.Sdx.ClientServer.CommonData;
@@ -125,6 +127,12 @@ namespace Obrabex.Sdx.Project.Tests
                 ms.Position = 0;
 
                 Assert.Equal("in a stream", SDXProject.Load(ms, SDXSaveType.Binary).Description);
+
+                // A file that holds anything but a project's own types is refused as it is read
+                ms.SetLength(0);
+                new BinaryFormatter().Serialize(ms, new Version(1, 0));
+                ms.Position = 0;
+                Assert.Throws<SerializationException>(() => SDXProject.Load(ms, SDXSaveType.Binary));
             }
         }
 

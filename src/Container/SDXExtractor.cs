@@ -233,7 +233,7 @@ namespace Obrabex.Sdx.Project.Container
             }
 
             // A temporary extraction of this file already exists, so don't bother doing it again
-            if (_extracted.Exists(f => f.NodeId == node.NodeId))
+            if (_extracted.Exists(f => f.NodeId == node.NodeId && f.AutoDelete))
             {
                 if (isTemporary)
                 {
@@ -267,9 +267,9 @@ namespace Obrabex.Sdx.Project.Container
             Directory.CreateDirectory(destination);
 
             // If the destination file already exists, ask the user if they want to overwrite it
-            if (File.Exists(destinationPath.ToString()))
+            if (File.Exists(SDXProject.Sanitize(destinationPath.ToString())))
             {
-                FileConflictResult result = extractProgressWrapper.FileExists(node, new FileInfo(destinationPath.ToString()));
+                FileConflictResult result = extractProgressWrapper.FileExists(node, new FileInfo(SDXProject.Sanitize(destinationPath.ToString())));
                 // Any other answer, such as Overwrite or None, falls through, and FileMode.Create
                 // below replaces the existing file.
                 if (result == FileConflictResult.Ignore || result == FileConflictResult.Cancel)
@@ -310,10 +310,12 @@ namespace Obrabex.Sdx.Project.Container
                                 destinationFileStream.Write(buffer, 0, bytesRead);
                                 extractedSofar += bytesRead;
 
-                                // On cancel the method returns without calling FileEnd. The file
-                                // is neither recorded nor given its times and attributes.
+                                // On cancel the method returns without calling FileEnd. The
+                                // partly written file is deleted, not recorded.
                                 if (extractProgressWrapper.ShouldCancel(node, extractedSofar))
                                 {
+                                    destinationFileStream.Close();
+                                    File.Delete(extractedFilePath);
                                     return false;
                                 }
                             }
@@ -409,6 +411,7 @@ namespace Obrabex.Sdx.Project.Container
                     destination.Write(buffer, 0, bytesRead);
                 }
             }
+            destination.Position = 0;
             return destination;
         }
 
@@ -422,8 +425,14 @@ namespace Obrabex.Sdx.Project.Container
             {
                 if (Directory.Exists(ContainerTempPath))
                 {
+                    // The temporary files are read-only, which would stop the delete
+                    foreach (string file in Directory.GetFiles(ContainerTempPath, "*", SearchOption.AllDirectories))
+                    {
+                        File.SetAttributes(file, FileAttributes.Normal);
+                    }
                     Directory.Delete(ContainerTempPath, true);
                 }
+                _extracted.RemoveAll(f => f.AutoDelete);
             }
             catch (Exception e)
             {
