@@ -16,10 +16,10 @@ namespace Obrabex.Sdx.Project
             // caller.
             using (Secret secret = key.Copy())
             {
-                byte[] key1 = secret.Unprotect().ToArray();
+                byte[] keyBytes = secret.Unprotect().ToArray();
                 // Skips the first byte of the given key; only the remaining bytes serve as the key
                 // for data and headers.
-                _key = Secret.FromByteArray(key1, 1, key1.Length - 1,
+                _key = Secret.FromByteArray(keyBytes, 1, keyBytes.Length - 1,
                                     SecretProtection.Protect).Protect();
             }
         }

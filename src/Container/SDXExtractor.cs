@@ -38,13 +38,13 @@ namespace Obrabex.Sdx.Project.Container
 
         public SDXExtractor()
         {
-            string exedtext = Environment.GetEnvironmentVariable("PATHEXT");
+            string pathExt = Environment.GetEnvironmentVariable("PATHEXT");
 
-            if (!string.IsNullOrEmpty(exedtext))
+            if (!string.IsNullOrEmpty(pathExt))
             {
                 // Remove followed by Add keeps a single lowercase copy of each PATHEXT entry, even
                 // when it matches one of the defaults.
-                foreach (string ext in exedtext.Split(new[] { ";" }, StringSplitOptions.RemoveEmptyEntries))
+                foreach (string ext in pathExt.Split(new[] { ";" }, StringSplitOptions.RemoveEmptyEntries))
                 {
                     ExecutableExtensions.Remove(ext.ToLower());
                     ExecutableExtensions.Add(ext.ToLower());
