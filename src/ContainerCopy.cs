@@ -149,7 +149,7 @@ namespace Obrabex.Sdx.Project
 
                                                 IDirectoryNode containingFolder = zipHelper.GetNode(path);
 
-                                                IFileNode fn = containingFolder.CreateFile(System.IO.Path.GetFileName(name));
+                                                IFileNode fn = containingFolder.CreateFile(name);
                                                 fn.LengthUncompressed = ze.Size;
 
                                                 SourceFileInfo fileInfo = new SourceFileInfo();

@@ -42,7 +42,7 @@ namespace Obrabex.Sdx.Project
 
         public static string FormatSizeToKB(long bytes)
         {
-            return string.Format("{0:N1} KB", Math.Ceiling(((double)bytes / (double)1024)));
+            return string.Format("{0:N1} KB", Math.Ceiling((double)bytes / 1024));
         }
 
         public static string FormatSize(long fileSize)
@@ -52,7 +52,7 @@ namespace Obrabex.Sdx.Project
                 return fileSize + " bytes";
             }
 
-            double size = (double)fileSize / (double)1024;
+            double size = (double)fileSize / 1024;
 
             if (size < 1024)
             {
@@ -229,8 +229,7 @@ namespace Obrabex.Sdx.Project
             _mediaInfo.Properties.RestrictionList.CopyTo(newList, 0);
             newList[count] = new Restriction(id, value);
 
-            _mediaInfo.Properties.RestrictionList = new Restriction[newList.Length];
-            newList.CopyTo(_mediaInfo.Properties.RestrictionList, 0);
+            _mediaInfo.Properties.RestrictionList = newList;
         }
 
         private void RemoveRestriction(string id)

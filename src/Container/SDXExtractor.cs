@@ -244,8 +244,6 @@ namespace Obrabex.Sdx.Project.Container
             StringBuilder destinationPath = new StringBuilder();
             IStreamInfo stream = node.FindStream(null);
 
-            extractedFilePath = string.Empty;
-
             destinationPath.Append(destination);
 
             if (!destination.EndsWith(@"\", StringComparison.OrdinalIgnoreCase))
@@ -552,7 +550,6 @@ namespace Obrabex.Sdx.Project.Container
 
             foreach (INode node in nodes)
             {
-                INode localNode = node;
                 // A single callback is created and reused for every top-level node. EveryNode is
                 // expected to visit the node and all of its descendants.
                 if (getTotalsCallback == null)
@@ -569,7 +566,7 @@ namespace Obrabex.Sdx.Project.Container
                     };
                 }
 
-                localNode.EveryNode(getTotalsCallback, null);
+                node.EveryNode(getTotalsCallback, null);
             }
         }
 
